@@ -2,7 +2,7 @@
 # Builds ShadowStart, then runs each job under Mono the way a user does; needs a display (xvfb-run -a).
 set -u
 cd "$(dirname "$0")/.."
-dotnet build -c Release -nologo -v q >/dev/null || exit 1
+dotnet build -c Release -nologo -v q || exit 1
 export MONO_IOMAP=all TMPDIR=$(mktemp -d)
 dir=$TMPDIR/app; mkdir "$dir"
 export OUT=$dir/out
