@@ -63,11 +63,18 @@ namespace ShadowStart
 				if (!args.Contains("-nocopy"))
 				{
 					// Relaunch from a temp copy so this launcher's own executable is not locked
-					// while the target runs, letting updates replace it. The fixed name means a
-					// second concurrent launch deletes or overwrites the same file.
+					// while the target runs, letting updates replace it. A copy that an earlier
+					// launch still runs can't be deleted, so this launch then takes a name of its own.
 					string tempPath = Path.Combine(Path.GetTempPath(), "ShadowStartTemp.exe");
-					if (File.Exists(tempPath))
-						File.Delete(tempPath);
+					try
+					{
+						if (File.Exists(tempPath))
+							File.Delete(tempPath);
+					}
+					catch (UnauthorizedAccessException)
+					{
+						tempPath = Path.Combine(Path.GetTempPath(), String.Format("ShadowStartTemp{0}.exe", Guid.NewGuid()));
+					}
 					File.Copy(Assembly.GetEntryAssembly().Location, tempPath);
 
 					// The copy skips the delay and copying, and waits for this process to exit
