@@ -79,12 +79,12 @@ namespace ShadowStart
 
 					// The copy skips the delay and copying, and waits for this process to exit
 					// before starting the target.
-					string args2 = String.Format("-nocopy -nodelay -waitexit {0} \"{1}\"", Process.GetCurrentProcess().Id, appPath);
+					string copyArgs = String.Format("-nocopy -nodelay -waitexit {0} \"{1}\"", Process.GetCurrentProcess().Id, appPath);
 
 					if (args.Contains("-noshadow"))
-						args2 = "-noshadow " + args2;
+						copyArgs = "-noshadow " + copyArgs;
 
-					Process.Start(tempPath, args2);
+					Process.Start(tempPath, copyArgs);
 
 					Environment.Exit(0);
 				}
